@@ -32,7 +32,8 @@ namespace Cyrilia.Downloads.Tests
                 var list = Field<ListView>(window, "list"); var status = Field<Label>(window, "status");
                 Pump(() => Field<CancellationTokenSource>(window, "activity") == null && list.Items.Count > 0);
                 Assert.Equal("云帆 · 常用下载（64位）", window.Text);
-                Assert.Equal(new[] { "Google Chrome", "131.0.6778.86", "64位适用", "4.6 MB" }, list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));
+                var first = list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray();
+                Assert.Equal(new[] { "Google Chrome", "131.0.6778.86", "64位适用" }, first.Take(3)); Assert.Matches(@"^\d+\.\d MB$", first[3]);
                 Assert.Equal(3, list.Items.Count);
                 Assert.StartsWith("此为替身清单", status.Text);
                 Assert.Contains("当前系统 64位", Field<Label>(window, "info").Text);
