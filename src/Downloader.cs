@@ -57,9 +57,9 @@ namespace Cyrilia.Downloads
             {
                 var response = await http.GetAsync(uri, option, token); int code = (int)response.StatusCode;
                 if (code >= 200 && code < 300) return response;
-                response.Dispose();
-                if (code < 300 || code > 399 || response.Headers.Location == null || hops == 5) throw new HttpRequestException("官方服务器返回错误（HTTP " + code + "）。");
-                uri = Policy.CheckUrl(new Uri(uri, response.Headers.Location).AbsoluteUri, catalog);
+                var location = response.Headers.Location; response.Dispose();
+                if (code < 300 || code > 399 || location == null || hops == 5) throw new HttpRequestException("官方服务器返回错误（HTTP " + code + "）。");
+                uri = Policy.CheckUrl(new Uri(uri, location).AbsoluteUri, catalog);
             }
         }
 
