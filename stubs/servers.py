@@ -11,11 +11,10 @@ import http.server, json, os, ssl, sys, time, urllib.parse
 DIR = sys.argv[1]
 REDIRECTORS = {"aka.ms", "go.microsoft.com"}
 catalog = json.load(open(os.path.join(os.path.dirname(os.path.abspath(__file__)), "catalog.json"), encoding="utf-8"))
-files, links = {}, set()
+files = {}
 for app in catalog["apps"]:
     url = urllib.parse.urlsplit(app["url"])
     host = "download.microsoft.com" if url.hostname in REDIRECTORS else url.hostname
-    if host != url.hostname: links.add((url.hostname, url.path))
     files[(host, url.path)] = os.path.join(DIR, "files", app["fileName"])
     app["sizeBytes"] = os.path.getsize(files[(host, url.path)])
 body = json.dumps(catalog, ensure_ascii=False).encode()
@@ -35,7 +34,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
     def do_GET(self):
         path = urllib.parse.urlsplit(self.path).path
         if self.host in REDIRECTORS:
-            target = "https://download.microsoft.com" + path if (self.host, path) in links else "https://www.microsoft.com/"
+            target = "https://download.microsoft.com" + path if ("download.microsoft.com", path) in files else "https://www.microsoft.com/"
             return self.answer(302, b"", location=target)
         if (self.host, path) == ("zenbetix.com", "/downloads/common-software.json"):
             return self.answer(200, body, "application/json; charset=utf-8")
