@@ -1,13 +1,10 @@
 using System;
 using System.IO;
-using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
-using System.Linq;
-using System.Web.Script.Serialization;
 
 namespace Cyrilia.Downloads
 {

@@ -1,9 +1,7 @@
 using System;
 using System.Net;
-using System.Net.Http;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
-using System.Web.Script.Serialization;
 
 // 常用软件 Windows 工具：只从厂商官方地址下载；实际下载后验证官方数字签名。
 namespace Cyrilia.Downloads
