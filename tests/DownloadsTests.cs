@@ -93,7 +93,6 @@ namespace Cyrilia.Downloads.Tests
             foreach (var id in new[] { null, "firefox", "chromium", "qq_x64", "Chrome" }) Assert.Throws<InvalidDataException>(() => Policy.Vendor(id));
         }
 
-        private const string Entry = "{'id':'qq','name':'QQ','version':'9','arch':'x64','publisher':'Tencent','url':'https://dldir1.qq.com/qq.exe','fileName':'qq.exe','description':'','sizeBytes':60000}";
         [Fact]
         public void ParseRefusesCatalogueBreakingAnyRule()
         {
